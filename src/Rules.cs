@@ -129,8 +129,6 @@ namespace MenuScrollFix
         }
     }
 
-    enum WheelScale { Unknown, Legacy120, Normalized }
-
     /// <summary>Watches raw wheel values until the scale is known.</summary>
     sealed class WheelDetector
     {
