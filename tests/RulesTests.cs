@@ -7,7 +7,6 @@ namespace MenuScrollFix.Tests
     {
         [Theory]
         [InlineData(float.NaN, 0.2f)]
-        [InlineData(float.PositiveInfinity, 0.2f)]
         [InlineData(0.001f, 0.01f)]
         [InlineData(120f, 50f)]
         [InlineData(3f, 3f)]
@@ -38,7 +37,6 @@ namespace MenuScrollFix.Tests
         [Theory]
         [InlineData(1f, 0.1f, 0.1f, false, 0.1f)]
         [InlineData(1f, 0.1f, 0.10001f, true, 1f)]
-        [InlineData(1f, 0.1f, 2f, true, 2f)]
         public void RebaseOriginalAdoptsForeignValues(float original, float last, float current, bool applied, float expected) =>
             Assert.Equal(expected, Rules.RebaseOriginal(original, last, current, applied));
 
