@@ -1,8 +1,5 @@
 using System;
 using BepInEx.Configuration;
-using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 
 namespace MenuScrollFix;
 

@@ -1,13 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using BepInEx.Logging;
-using GameNetcodeStuff;
-using TMPro;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace MenuScrollFix
