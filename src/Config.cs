@@ -42,7 +42,7 @@ internal sealed class ScrollConfig
             new ConfigDescription(
                 "Scroll amount per wheel notch sent to menus. The game's original is 6, which with Windows' 120-per-notch wheel jumps ~720 pixels. " +
                 "Lower = slower. Each 0.1 is about 12 pixels per notch at normal list sensitivity.",
-                new AcceptableValueRange<float>(0.01f, 50f)));
+                new AcceptableValueRange<float>(Rules.MinDeltaPerTick, Rules.MaxDeltaPerTick)));
         AutoDetectWheelScale = cfg.Bind("Primary fix (all menus)", "AutoDetectWheelScale", true,
             "If the game ever starts reporting about 1 unit per notch (a future Unity fix), stop overriding so menus don't crawl.");
 
@@ -51,18 +51,17 @@ internal sealed class ScrollConfig
         ScrollSensitivityMultiplier = cfg.Bind("Secondary fix (per list)", "ScrollSensitivityMultiplier", DefaultMultiplier,
             new ConfigDescription(
                 "Multiplier for each list's scrollSensitivity when the secondary fix is on. Always applied to the list's original value.",
-                new AcceptableValueRange<float>(0.01f, 10f)));
-        // This default must stay equal to DefaultMinSensitivity, the fallback MinSensitivity uses.
-        MinScrollSensitivity = cfg.Bind("Secondary fix (per list)", "MinScrollSensitivity", 1f,
+                new AcceptableValueRange<float>(Rules.MinMultiplier, Rules.MaxMultiplier)));
+        MinScrollSensitivity = cfg.Bind("Secondary fix (per list)", "MinScrollSensitivity", DefaultMinSensitivity,
             new ConfigDescription(
                 "Floor for a list's sensitivity after scaling (never raises a list that started lower).",
-                new AcceptableValueRange<float>(0f, 1000f)));
+                new AcceptableValueRange<float>(0f, Rules.MaxMinSensitivity)));
         NormalizeListSpeeds = cfg.Bind("Secondary fix (per list)", "NormalizeListSpeeds", true,
             "Give every scroll list the same speed. The game sets each list differently (keybinds 0.05, credits 0.1, most lists 1), so once the wheel is slowed some menus crawl. When on, this replaces the multiplier and floor below.");
         NormalizedSensitivity = cfg.Bind("Secondary fix (per list)", "NormalizedSensitivity", DefaultNormalized,
             new ConfigDescription(
                 "Sensitivity every list gets when NormalizeListSpeeds is on. 1 matches LethalConfig's lists. Higher = faster.",
-                new AcceptableValueRange<float>(0.01f, 100f)));
+                new AcceptableValueRange<float>(Rules.MinNormalized, Rules.MaxNormalized)));
 
         TerminalScrollFix = cfg.Bind("Terminal", "TerminalScrollFix", true,
             "Mouse wheel scrolls the ship terminal a few lines per notch instead of jumping most of the page (vanilla moves the scrollbar by wheel/3, and the wheel reports ~120 per notch).");
@@ -111,14 +110,14 @@ internal sealed class ScrollConfig
     }
 
     /// <summary>
-    /// These bounds repeat the AcceptableValueRange given at binding; change both together so reads
-    /// and the config file agree.
+    /// These bounds are the ones given to AcceptableValueRange at binding, so reads and the config
+    /// file agree.
     /// </summary>
-    public float DeltaPerTick => Rules.Sanitize(ScrollDeltaPerTick.Value, 0.01f, 50f, DefaultDeltaPerTick);
+    public float DeltaPerTick => Rules.Sanitize(ScrollDeltaPerTick.Value, Rules.MinDeltaPerTick, Rules.MaxDeltaPerTick, DefaultDeltaPerTick);
 
-    public float Multiplier => Rules.Sanitize(ScrollSensitivityMultiplier.Value, 0.01f, 10f, DefaultMultiplier);
+    public float Multiplier => Rules.Sanitize(ScrollSensitivityMultiplier.Value, Rules.MinMultiplier, Rules.MaxMultiplier, DefaultMultiplier);
 
-    public float NormalizedValue => Rules.Sanitize(NormalizedSensitivity.Value, 0.01f, 100f, DefaultNormalized);
+    public float NormalizedValue => Rules.Sanitize(NormalizedSensitivity.Value, Rules.MinNormalized, Rules.MaxNormalized, DefaultNormalized);
 
     /// <summary>
     /// True when either per-list option is on; per the setting text, normalizing replaces the
@@ -131,7 +130,7 @@ internal sealed class ScrollConfig
     /// <summary>
     /// A lower bound of 0 lets the floor be switched off entirely.
     /// </summary>
-    public float MinSensitivity => Rules.Sanitize(MinScrollSensitivity.Value, 0f, 1000f, DefaultMinSensitivity);
+    public float MinSensitivity => Rules.Sanitize(MinScrollSensitivity.Value, 0f, Rules.MaxMinSensitivity, DefaultMinSensitivity);
 }
 
 internal enum WheelScale

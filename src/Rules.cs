@@ -120,7 +120,7 @@ namespace MenuScrollFix
             if (float.IsNaN(lines) || lines < 0.5f) lines = 0.5f;
             // Without a readable line height, each notch moves 5% of the bar.
             if (float.IsNaN(lineHeight) || lineHeight <= 0f)
-                return direction * notches * 0.0500f;
+                return direction * notches * 0.05f;
 
             // 3 lines of height 24 over 720 scrollable units, one notch: 3*24/720 = 0.1. The
             // result can exceed 1, so the caller clamps.
