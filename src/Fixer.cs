@@ -67,10 +67,7 @@ namespace MenuScrollFix
             var modules = Safe.Run("find input modules", () => UnityEngine.Object.FindObjectsOfType<InputSystemUIInputModule>(true), null);
             if (modules != null)
                 foreach (var m in modules)
-                {
-                    var mm = m;
-                    Safe.Run("apply input module", () => ApplyModule(mm));
-                }
+                    Safe.Run("apply input module", () => ApplyModule(m));
 
             // With lists not wanted, the scan still runs while records exist so those lists can be
             // restored. With no records it is skipped.
@@ -79,10 +76,7 @@ namespace MenuScrollFix
                 var rects = Safe.Run("find scroll lists", () => UnityEngine.Object.FindObjectsOfType<ScrollRect>(true), null);
                 if (rects != null)
                     foreach (var r in rects)
-                    {
-                        var rr = r;
-                        Safe.Run("apply scroll list", () => ApplyRect(rr));
-                    }
+                        Safe.Run("apply scroll list", () => ApplyRect(r));
             }
         }
 

@@ -73,8 +73,7 @@ namespace MenuScrollFix
         static void ModulePostfix(InputSystemUIInputModule __instance)
         {
             if (Safe.Tripped) return;
-            var module = __instance;
-            Safe.Run("input module enabled", () => Fixer.ApplyModule(module));
+            Safe.Run("input module enabled", () => Fixer.ApplyModule(__instance));
         }
 
         static void ListPostfix(ScrollRect __instance)
@@ -83,8 +82,7 @@ namespace MenuScrollFix
             // When the feature is off there is nothing to change; only lists that already have records
             // are revisited so they can be restored.
             if (!Fixer.Cfg.ListsWanted && Fixer.TrackedRects == 0) return;
-            var rect = __instance;
-            Safe.Run("scroll list enabled", () => Fixer.ApplyRect(rect));
+            Safe.Run("scroll list enabled", () => Fixer.ApplyRect(__instance));
         }
 
         // ---- prefixes: must never throw; errors fall back to the game's own handling ---------------

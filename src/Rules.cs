@@ -124,8 +124,7 @@ namespace MenuScrollFix
 
             // 3 lines of height 24 over 720 scrollable units, one notch: 3*24/720 = 0.1. The
             // result can exceed 1, so the caller clamps.
-            float step = direction * notches * lines * lineHeight / scrollable;
-            return step;
+            return direction * notches * lines * lineHeight / scrollable;
         }
     }
 
